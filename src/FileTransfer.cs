@@ -245,15 +245,21 @@ class FileTransfer {
       return;
     }
     ui.BeginInvoke(new Action(() => {
-      string path = null;
-      using (var dlg = new OpenFileDialog()) {
-        dlg.Title = "Scegli il file da inviare al tecnico";
-        dlg.CheckFileExists = true;
-        if (dlg.ShowDialog() == DialogResult.OK) path = dlg.FileName;
-      }
+      string path = ChooseFile();
       if (path == null) { Send("{\"t\":\"fpick-cancel\"}"); return; }
       StartSend(path);
     }));
+  }
+
+  /* La finestra di scelta del file da mandare al tecnico: il percorso, null se annullata. */
+  public static string ChooseFile() {
+    string path = null;
+    using (var dlg = new OpenFileDialog()) {
+      dlg.Title = "Scegli il file da inviare al tecnico";
+      dlg.CheckFileExists = true;
+      if (dlg.ShowDialog() == DialogResult.OK) path = dlg.FileName;
+    }
+    return path;
   }
 
   void StartSend(string path) {
