@@ -542,8 +542,37 @@ class MainForm : Form
     /// di broadcast ricevuti: sottoreti diverse non fanno passare il broadcast generale.</summary>
     private void WakeNeighbors(Dictionary<string, object> ev)
     {
+        List<System.Net.IPAddress> targets;
+        List<byte[]> packets = WakePackets(ev, out targets);
+        if (packets.Count == 0) return;
+        Task.Run(delegate
+        {
+            try
+            {
+                using (System.Net.Sockets.UdpClient udp = new System.Net.Sockets.UdpClient())
+                {
+                    udp.EnableBroadcast = true;
+                    for (int round = 0; round < 3; round++)
+                    {
+                        foreach (byte[] pkt in packets)
+                            foreach (System.Net.IPAddress tgt in targets)
+                                foreach (int port in new[] { 9, 7 })
+                                    try { udp.Send(pkt, pkt.Length, new System.Net.IPEndPoint(tgt, port)); } catch { }
+                        System.Threading.Thread.Sleep(300);
+                    }
+                }
+                if (Program.ViaService) ServiceLog.Write("Wake-On-LAN mandato per " + packets.Count + " scheda/e di un PC vicino");
+            }
+            catch (Exception e) { if (Program.ViaService) ServiceLog.Write("Wake-On-LAN non riuscito: " + e.Message); }
+        });
+    }
+
+    /// <summary>I magic packet (al piu' 8 schede) e gli indirizzi a cui mandarli: il broadcast
+    /// generale e al piu' 8 broadcast ricevuti.</summary>
+    internal static List<byte[]> WakePackets(Dictionary<string, object> ev, out List<System.Net.IPAddress> targets)
+    {
         List<byte[]> packets = new List<byte[]>();
-        List<System.Net.IPAddress> targets = new List<System.Net.IPAddress> { System.Net.IPAddress.Broadcast };
+        targets = new List<System.Net.IPAddress> { System.Net.IPAddress.Broadcast };
         object o;
         if (ev.TryGetValue("macs", out o) && o is System.Collections.IEnumerable && !(o is string))
             foreach (object mo in (System.Collections.IEnumerable)o)
@@ -566,27 +595,7 @@ class MainForm : Form
                     && !targets.Contains(tip)) targets.Add(tip);
                 if (targets.Count >= 9) break;
             }
-        if (packets.Count == 0) return;
-        Task.Run(delegate
-        {
-            try
-            {
-                using (System.Net.Sockets.UdpClient udp = new System.Net.Sockets.UdpClient())
-                {
-                    udp.EnableBroadcast = true;
-                    for (int round = 0; round < 3; round++)
-                    {
-                        foreach (byte[] pkt in packets)
-                            foreach (System.Net.IPAddress tgt in targets)
-                                foreach (int port in new[] { 9, 7 })
-                                    try { udp.Send(pkt, pkt.Length, new System.Net.IPEndPoint(tgt, port)); } catch { }
-                        System.Threading.Thread.Sleep(300);
-                    }
-                }
-                if (Program.ViaService) ServiceLog.Write("Wake-On-LAN mandato per " + packets.Count + " scheda/e di un PC vicino");
-            }
-            catch (Exception e) { if (Program.ViaService) ServiceLog.Write("Wake-On-LAN non riuscito: " + e.Message); }
-        });
+        return packets;
     }
 
     private void SendMonitors(CoreWebView2 core)

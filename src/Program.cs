@@ -64,6 +64,8 @@ internal static class Program
     internal static Start Parse(string[] args)
     {
         Start start = Start.Agent;
+        serverUrl = DefaultUrl; credenziali = comeUtente = comeUtenteArg = null; UpdateCheckSeconds = 120;
+        master = noUpdate = once = macchina = ViaService = AllowUpdate = Updated = false;
         for (int i = 0; i < args.Length; i++)
         {
             string next = i + 1 < args.Length ? args[i + 1] : null;
@@ -202,7 +204,7 @@ internal static class Program
     }
 
     /// <summary>Una sola finestra dell'agente: la seconda copia la riporta in primo piano ed esce.</summary>
-    private static bool TakeSingleInstance()
+    internal static bool TakeSingleInstance()
     {
         bool created = false;
         try { instance = new Mutex(true, InstanceName, out created); }
