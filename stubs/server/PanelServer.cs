@@ -20,7 +20,7 @@ internal class PanelServer
     private readonly Dictionary<string, string> keyHashes = new Dictionary<string, string>();
     private readonly Dictionary<string, string> companies = new Dictionary<string, string>();
     private readonly HashSet<string> codes;
-    private readonly string files, version;
+    private readonly string files, published;
     private readonly HttpListener listener = new HttpListener();
     private readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
@@ -28,7 +28,13 @@ internal class PanelServer
     {
         this.codes = new HashSet<string>(codes);
         this.files = files;
-        this.version = version;
+        // la versione si pubblica all'avvio: le impronte sono quelle dei file di quel momento
+        published = json.Serialize(new Dictionary<string, object>
+        {
+            { "version", version },
+            { "sha256", Hex(Path.Combine(files, "RemoteAssist.exe")) },
+            { "masterSha256", Hex(Path.Combine(files, "RemoteAssist-Master.exe")) }
+        });
     }
 
     private static int Main(string[] args)
@@ -91,12 +97,7 @@ internal class PanelServer
             else if (path == "/agent-version.json")
             {
                 status = 200;
-                body = Encoding.UTF8.GetBytes(json.Serialize(new Dictionary<string, object>
-                {
-                    { "version", version },
-                    { "sha256", Hex(Path.Combine(files, "RemoteAssist.exe")) },
-                    { "masterSha256", Hex(Path.Combine(files, "RemoteAssist-Master.exe")) }
-                }));
+                body = Encoding.UTF8.GetBytes(published);
                 c.Response.ContentType = "application/json";
             }
             else if (path == "/RemoteAssist.exe" || path == "/RemoteAssist-Master.exe")
@@ -168,9 +169,10 @@ internal class PanelServer
             return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace('+', '-').Replace('/', '_').TrimEnd('=');
     }
 
-    // impronta esadecimale del file, come la confronta Updater
+    // impronta esadecimale del file, come la confronta Updater; null se il file non c'è
     private static string Hex(string path)
     {
+        if (!File.Exists(path)) return null;
         using (var fs = File.OpenRead(path)) using (var sha = SHA256.Create())
             return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
     }
