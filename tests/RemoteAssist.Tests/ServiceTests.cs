@@ -1,0 +1,68 @@
+// Il servizio e l'utente interattivo: cartella Download, l'aiutante --come-utente, la scelta di
+// riavviare l'agente.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+public class ServiceTests
+{
+    [Fact]
+    public void ReceivedFileLandsInTheUsersDownloads()
+    {
+        string name = Guid.NewGuid().ToString("N") + ".txt";
+        string expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "RemoteAssist", name);
+        using (var page = new Page())
+        {
+            page.Send("{\"t\":\"fw-open\",\"id\":\"s1\",\"name\":\"" + name + "\"}");
+            page.Send("{\"t\":\"fw-chunk\",\"id\":\"s1\",\"b64\":\"" + Convert.ToBase64String(new byte[] { 104, 105 }) + "\"}");
+            page.Send("{\"t\":\"fw-close\",\"id\":\"s1\"}");
+            Assert.Contains(expected, page.Next("\"fw-done\""));
+        }
+        Assert.Equal("hi", File.ReadAllText(expected));
+        File.Delete(expected);
+    }
+
+    const string Dialog = "Scegli il file da inviare al tecnico";
+
+    static string Xdotool(string args)
+    {
+        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
+    }
+
+    [Fact]
+    public async Task RunGivesWhatTheHelperPrintedOrNullAfterItsTimeout()
+    {
+        string chosen = Path.GetTempFileName();
+        Task<string> run = Task.Run(() => InteractiveUser.Run("--come-utente file", 60000));
+        for (int i = 0; i < 300 && Xdotool("search --name \"" + Dialog + "\"") == ""; i++) Thread.Sleep(100);
+        Thread.Sleep(1000);
+        Xdotool("type " + chosen);
+        Xdotool("key Return");
+        Assert.Equal(chosen, (await run).Trim());
+
+        // nessuno risponde: null dopo il tempo, e la finestra dell'aiutante è chiusa
+        Assert.Null(InteractiveUser.Run("--come-utente file", 3000));
+        Thread.Sleep(500);
+        Assert.Equal("", Xdotool("search --name \"" + Dialog + "\""));
+        File.Delete(chosen);
+    }
+
+    [Fact]
+    public void ServiceStartsTheAgentOnlyWhenNotPausedNoneRunningAndAConsoleSession()
+    {
+        try
+        {
+            Program.SetPaused(); // "Esci" dell'agente
+            Assert.False(ServiceRunner.ShouldStart(Program.Paused, false, 1));
+            Program.ClearPaused(); // riaperta dal collegamento
+            Assert.True(ServiceRunner.ShouldStart(Program.Paused, false, 1));
+            Assert.False(ServiceRunner.ShouldStart(false, true, 1));
+            Assert.False(ServiceRunner.ShouldStart(false, false, 0xFFFFFFFF));
+        }
+        finally { Program.ClearPaused(); }
+    }
+}
