@@ -46,8 +46,6 @@ internal static class InteractiveUser
         // questo exe è l'assembly che contiene questa classe
         string exe = typeof(InteractiveUser).Assembly.Location;
         var psi = new ProcessStartInfo(exe, args);
-        // sotto Mono un .exe non parte da solo: lo si passa a mono
-        if (Type.GetType("Mono.Runtime") != null) { psi.FileName = "mono"; psi.Arguments = "\"" + exe + "\" " + args; }
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         try

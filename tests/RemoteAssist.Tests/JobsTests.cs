@@ -33,7 +33,8 @@ public class JobsTests
             page.Send("{\"t\":\"fw-chunk\",\"id\":\"1\",\"b64\":\"" + Convert.ToBase64String(new byte[] { 65, 66 }) + "\"}");
             page.Send("{\"t\":\"fw-close\",\"id\":\"1\"}");
             Assert.NotNull(page.Next("\"fw-done\""));
-            Assert.Equal(Path.Combine(FileTransfer.ReceiveDir, tag + ".txt"), a);
+            // la cartella Download dell'utente (InteractiveUser.DownloadsDir)
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "RemoteAssist", tag + ".txt"), a);
             Assert.Equal("AB", File.ReadAllText(a));
             string b = Open(page, "2", tag + ".txt");
             Assert.Equal(Path.Combine(FileTransfer.ReceiveDir, tag + " (2).txt"), b);
@@ -41,7 +42,7 @@ public class JobsTests
             string c = Open(page, "3", "c.txt", tag + "/sub/c.txt");
             Assert.Equal(Path.Combine(FileTransfer.ReceiveDir, tag, "sub", "c.txt"), c);
             string d = Open(page, "4", "../../" + tag + ".txt", "../../" + tag + "/../x.txt");
-            Assert.StartsWith(Path.GetFullPath(FileTransfer.ReceiveDir) + Path.DirectorySeparatorChar, Path.GetFullPath(d));
+            Assert.StartsWith(FileTransfer.ReceiveDir + Path.DirectorySeparatorChar, Path.GetFullPath(d));
             page.Send("{\"t\":\"fabort-all\"}");
             page.Ui(delegate { });
             System.Threading.Thread.Sleep(300);

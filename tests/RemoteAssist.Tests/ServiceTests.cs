@@ -1,5 +1,4 @@
-// Il servizio e l'utente interattivo: cartella Download, l'aiutante --come-utente, la scelta di
-// riavviare l'agente.
+// Il servizio e l'utente interattivo: l'aiutante --come-utente, la scelta di riavviare l'agente.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -9,22 +8,6 @@ using Xunit;
 
 public class ServiceTests
 {
-    [Fact]
-    public void ReceivedFileLandsInTheUsersDownloads()
-    {
-        string name = Guid.NewGuid().ToString("N") + ".txt";
-        string expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "RemoteAssist", name);
-        using (var page = new Page())
-        {
-            page.Send("{\"t\":\"fw-open\",\"id\":\"s1\",\"name\":\"" + name + "\"}");
-            page.Send("{\"t\":\"fw-chunk\",\"id\":\"s1\",\"b64\":\"" + Convert.ToBase64String(new byte[] { 104, 105 }) + "\"}");
-            page.Send("{\"t\":\"fw-close\",\"id\":\"s1\"}");
-            Assert.Contains(expected, page.Next("\"fw-done\""));
-        }
-        Assert.Equal("hi", File.ReadAllText(expected));
-        File.Delete(expected);
-    }
-
     const string Dialog = "Scegli il file da inviare al tecnico";
 
     static string Xdotool(string args)
