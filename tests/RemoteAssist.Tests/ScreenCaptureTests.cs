@@ -35,10 +35,11 @@ public class ScreenCaptureTests
         using (var page = new Page())
         {
             File.Delete(Bin);
-            page.Send("{\"t\":\"cap-start\",\"fps\":30,\"quality\":90}");
+            Thread.Sleep(1000); // lo schermo fermo: la differenza fra i due fotogrammi e' la qualita'
+            page.Send("{\"t\":\"cap-start\",\"fps\":30,\"quality\":100}");
             int first = AssertFrame(page.Next("\"frame\""));
             Assert.Null(page.Next("\"frame\"", 800)); // niente senza conferma
-            page.Send("{\"t\":\"cap-start\",\"fps\":20,\"quality\":10}"); // gia' avviata: nessun fotogramma in piu'
+            page.Send("{\"t\":\"cap-start\",\"fps\":20,\"quality\":5}"); // gia' avviata: nessun fotogramma in piu'
             Assert.Null(page.Next("\"frame\"", 800));
             page.Send("{\"t\":\"cap-ack\"}");
             Assert.True(AssertFrame(page.Next("\"frame\"")) < first); // la nuova qualita'
