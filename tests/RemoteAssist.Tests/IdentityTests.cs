@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -15,7 +14,7 @@ public class IdentityTests : IDisposable
     const string Code = "abcdefghjkmnpqrs";
     static readonly string IdFile = Path.Combine(Program.DataDir, "identity.dat");
     static readonly string OrgFile = Path.Combine(Program.MachineDataDir, "org-code.txt");
-    readonly int port = FreePort();
+    readonly int port = Page.FreePort();
     readonly string url;
     PanelServer server;
 
@@ -33,15 +32,6 @@ public class IdentityTests : IDisposable
         if (server != null) server.Stop();
         File.Delete(IdFile);
         File.Delete(OrgFile);
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
     }
 
     Identity Load(out string err) { return Identity.LoadOrCreate(url, out err); }

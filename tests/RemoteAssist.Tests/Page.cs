@@ -47,6 +47,16 @@ class Page : IDisposable
         return null;
     }
 
+    /// <summary>Una porta libera su 127.0.0.1.</summary>
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int p = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return p;
+    }
+
     public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
     public void Ui(Action a) { Form.Invoke(a); }
 

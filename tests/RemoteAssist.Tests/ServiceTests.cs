@@ -20,6 +20,8 @@ public class ServiceTests
     public async Task RunGivesWhatTheHelperPrintedOrNullAfterItsTimeout()
     {
         string chosen = Path.GetTempFileName();
+        // la finestra di Mono riapre l'ultima cartella: se non c'è più si ferma su un avviso
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "mwf_config"));
         Task<string> run = Task.Run(() => InteractiveUser.Run("--come-utente file", 60000));
         for (int i = 0; i < 300 && Xdotool("search --name \"" + Dialog + "\"") == ""; i++) Thread.Sleep(100);
         Thread.Sleep(1000);

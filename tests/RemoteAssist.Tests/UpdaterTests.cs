@@ -2,8 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -41,10 +39,7 @@ public class UpdaterTests : IDisposable
     /// quando contengono until.</summary>
     string Run(string version, string args, string log, string until, bool changeAfterPublishing = false)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = Page.FreePort();
         var server = new PanelServer(new string[0], Pub(""), version);
         server.Start(port);
         if (changeAfterPublishing) File.AppendAllText(Pub(args.Contains("--master") ? "RemoteAssist-Master.exe" : "RemoteAssist.exe"), "x");
