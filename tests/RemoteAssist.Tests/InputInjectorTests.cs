@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Reflection;
 using Xunit;
 using N = NativeMethods;
 
@@ -85,7 +84,7 @@ public class InputInjectorTests
             page.Send("{\"t\":\"kd\",\"k\":17}");
             page.Send("{\"t\":\"monitors\"}");
             Assert.NotNull(page.Next("\"monitors\""));
-            var inj = (InputInjector)typeof(MainForm).GetField("input", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page.Form);
+            var inj = page.Field<InputInjector>("input");
             var rel = page.Ui(() => inj.Release());
             Assert.Equal(17, Assert.Single(rel).u.ki.wVk);
         }

@@ -3,18 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
 // I lavori che erano già interi nel primo commit, uniti da Program e dalle classi mancanti.
 public class JobsTests
 {
-    static object Field(object o, string name)
-    {
-        return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-    }
-
     static string Open(Page page, string id, string name, string rel = null)
     {
         page.Send("{\"t\":\"fw-open\",\"id\":\"" + id + "\",\"name\":\"" + name + "\"" + (rel == null ? "" : ",\"rel\":\"" + rel + "\"") + "}");
@@ -60,7 +54,7 @@ public class JobsTests
         File.WriteAllBytes(path, new byte[20 * 64 * 1024]);
         using (var page = new Page())
         {
-            var files = (FileTransfer)Field(page.Form, "files");
+            var files = page.Field<FileTransfer>("files");
             files.SendFiles(new List<string> { path });
             Assert.Contains("\"size\":1310720", page.Next("\"fpicked\""));
             for (int i = 0; i < 16; i++) Assert.NotNull(page.Next("\"fdata\""));
@@ -78,7 +72,7 @@ public class JobsTests
     {
         using (var page = new Page())
         {
-            var tray = (NotifyIcon)Field(page.Form, "tray");
+            var tray = page.Field<NotifyIcon>("tray");
             page.Send("{\"t\":\"session\",\"active\":true}");
             page.Send("{\"t\":\"monitors\"}");
             page.Next("\"monitors\"");
@@ -144,7 +138,7 @@ public class JobsTests
     {
         using (var page = new Page())
         {
-            var core = page.Ui(() => ((Microsoft.Web.WebView2.WinForms.WebView2)Field(page.Form, "web")).CoreWebView2);
+            var core = page.Ui(() => page.Field<Microsoft.Web.WebView2.WinForms.WebView2>("web").CoreWebView2);
             page.Send("go https://elsewhere.example/x");
             page.Send("go http://127.0.0.1:9/device/2");
             page.Send("{\"t\":\"monitors\"}");
@@ -164,7 +158,7 @@ public class JobsTests
         {
             using (var page = new Page())
             {
-                var tray = (NotifyIcon)Field(page.Form, "tray");
+                var tray = page.Field<NotifyIcon>("tray");
                 page.Ui(delegate { page.Form.Close(); });
                 Assert.False(page.Ui(() => page.Form.Visible || page.Form.IsDisposed));
                 page.Ui(delegate { tray.ContextMenuStrip.Items[0].PerformClick(); });

@@ -57,6 +57,12 @@ class Page : IDisposable
         return p;
     }
 
+    /// <summary>Un campo privato della finestra.</summary>
+    public T Field<T>(string name)
+    {
+        return (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Form);
+    }
+
     public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
     public void Ui(Action a) { Form.Invoke(a); }
 

@@ -23,12 +23,6 @@ public class ScreenCaptureTests
         return jpg.Length;
     }
 
-    static ScreenCapture Capture(Page page)
-    {
-        return (ScreenCapture)typeof(MainForm).GetField("capture",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page.Form);
-    }
-
     [Fact]
     public void CapStartSendsAJpegOfTheScreenOneFramePerAckUntilStop()
     {
@@ -45,7 +39,7 @@ public class ScreenCaptureTests
             Assert.True(AssertFrame(page.Next("\"frame\"")) < first); // la nuova qualita'
 
             // Stop a cattura in corso: quel fotogramma non parte, ne' altri dopo una conferma.
-            page.Ui(() => { Capture(page).Ack(); Thread.Sleep(500); Capture(page).Stop(); });
+            page.Ui(() => { page.Field<ScreenCapture>("capture").Ack(); Thread.Sleep(500); page.Field<ScreenCapture>("capture").Stop(); });
             page.Send("{\"t\":\"cap-ack\"}");
             Assert.Null(page.Next("\"frame\"", 1000));
         }
@@ -61,7 +55,7 @@ public class ScreenCaptureTests
             page.Send("{\"t\":\"cap-start\",\"fps\":30,\"quality\":60}");
             AssertFrame(page.Next("\"frame\""));
             // Schermo staccato durante la condivisione: il prossimo fotogramma e' del principale.
-            page.Ui(() => Capture(page).SetScreen(Screen.AllScreens.Length));
+            page.Ui(() => page.Field<ScreenCapture>("capture").SetScreen(Screen.AllScreens.Length));
             page.Send("{\"t\":\"cap-ack\"}");
             AssertFrame(page.Next("\"frame\""));
         }
