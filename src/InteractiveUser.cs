@@ -5,7 +5,6 @@
  */
 using System;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -37,31 +36,10 @@ internal static class InteractiveUser
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
     }
 
-    /// <summary>Avvia questo exe con args come l'utente della console (da SYSTEM) o come sé stessi,
-    /// aspetta al massimo timeoutMs e dà quello che ha scritto; null se non è partito o non ha
-    /// finito in tempo (allora lo chiude).</summary>
+    /// <summary>Da SYSTEM avvia questo exe con args come l'utente della console, aspetta al massimo
+    /// timeoutMs e dà quello che ha scritto; null se non è partito o non ha finito in tempo (allora
+    /// lo chiude).</summary>
     public static string Run(string args, int timeoutMs)
-    {
-        if (Program.RunningAsSystem) return RunAsUser(args, timeoutMs);
-        // questo exe è l'assembly che contiene questa classe
-        string exe = typeof(InteractiveUser).Assembly.Location;
-        var psi = new ProcessStartInfo(exe, args);
-        psi.UseShellExecute = false;
-        psi.RedirectStandardOutput = true;
-        try
-        {
-            using (Process p = Process.Start(psi))
-            {
-                Task<string> text = p.StandardOutput.ReadToEndAsync();
-                bool done = p.WaitForExit(timeoutMs);
-                if (!done) p.Kill();
-                return Printed(text, done);
-            }
-        }
-        catch { return null; }
-    }
-
-    private static string RunAsUser(string args, int timeoutMs)
     {
         IntPtr token, env = IntPtr.Zero, read = IntPtr.Zero, write = IntPtr.Zero, process = IntPtr.Zero;
         if (!UserToken(out token)) return null; // nessuno ha fatto l'accesso

@@ -7,6 +7,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
@@ -106,10 +108,11 @@ internal static class Program
         {
             case Start.AsUser: return AsUser(comeUtente, comeUtenteArg);
             case Start.Service: ServiceRunner.RunService(serverUrl); return 0;
-            case Start.Uninstall: Installer.Uninstall(); return 0;
+            case Start.Uninstall: return Uninstall(args);
             case Start.Credentials: return Identity.DumpTo(credenziali, macchina);
         }
 
+        WriteWebView2Loader();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         if (start == Start.Master)
@@ -127,11 +130,7 @@ internal static class Program
             if (choice == SetupForm.Choice.Install)
             {
                 if (Installer.IsAdmin) return InstallAndRun();
-                // Program Files, il registro di macchina e il servizio: servono i diritti di amministratore.
-                var psi = new ProcessStartInfo(Application.ExecutablePath, "--installa --url \"" + serverUrl + "\"");
-                psi.UseShellExecute = true; psi.Verb = "runas";
-                try { Process.Start(psi); } catch { }
-                return 0;
+                return RunElevated("--installa --url \"" + serverUrl + "\"");
             }
             once = true;
         }
@@ -151,6 +150,52 @@ internal static class Program
         Application.Run(new MainForm(serverUrl, "/device", true, ViaService));
         ReleaseSingleInstance();
         return 0;
+    }
+
+    // Program Files, il registro di macchina e il servizio: servono i diritti di amministratore.
+    // Un consenso rifiutato finisce qui.
+    private static int RunElevated(string args)
+    {
+        var psi = new ProcessStartInfo(Application.ExecutablePath, args);
+        psi.UseShellExecute = true; psi.Verb = "runas";
+        try { Process.Start(psi); } catch { }
+        return 0;
+    }
+
+    /// <summary>--uninstall da "App e funzionalità" gira con i diritti dell'utente: si rilancia come
+    /// amministratore con gli stessi argomenti.</summary>
+    private static int Uninstall(string[] args)
+    {
+        if (!Installer.IsAdmin) return RunElevated("\"" + string.Join("\" \"", args) + "\"");
+        try { Installer.Uninstall(); }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Disinstallazione non riuscita:\n\n" + ex.Message, "RemoteAssist",
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return 1;
+        }
+        return 0;
+    }
+
+    /// <summary>L'exe per Windows porta il loader di WebView2 di ogni architettura come risorsa:
+    /// quello del processo va nella cartella dati, dove MainForm e WebView2Setup lo cercano, se manca
+    /// o è diverso. Il sostituto non ne ha.</summary>
+    private static void WriteWebView2Loader()
+    {
+        string name = "WebView2Loader." + RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant() + ".dll";
+        using (Stream res = typeof(Program).Assembly.GetManifestResourceStream(name))
+        {
+            if (res == null) return;
+            var loader = new MemoryStream();
+            res.CopyTo(loader);
+            string path = Path.Combine(DataDir, "WebView2Loader.dll");
+            try
+            {
+                if (!File.Exists(path) || !File.ReadAllBytes(path).SequenceEqual(loader.ToArray()))
+                    File.WriteAllBytes(path, loader.ToArray());
+            }
+            catch { } // in uso da un'altra copia avviata
+        }
     }
 
     private static int InstallAndRun()

@@ -5,7 +5,8 @@
 //   open <indirizzo>          window.open della pagina (NewWindowRequested)
 //   go <indirizzo>            un collegamento seguito (NavigationStarting)
 // PostWebMessageAsString scrive il messaggio come una riga; PostSharedBufferToScript scrive i suoi
-// dati aggiuntivi e salva i byte del buffer in <cartella dati>/shared-buffer.bin.
+// dati aggiuntivi e salva i byte del buffer nella cartella dei dati di WebView2:
+// <cartella dati>/webview/shared-buffer.bin (webview-master/ per il master).
 using System;
 using System.IO;
 using System.Threading;

@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 public class ServiceTests
@@ -17,22 +16,21 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task RunGivesWhatTheHelperPrintedOrNullAfterItsTimeout()
+    public void AsUserFilePrintsTheChosenFile()
     {
         string chosen = Path.GetTempFileName();
         // la finestra di Mono riapre l'ultima cartella: se non c'è più si ferma su un avviso
         File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "mwf_config"));
-        Task<string> run = Task.Run(() => InteractiveUser.Run("--come-utente file", 60000));
-        for (int i = 0; i < 300 && Xdotool("search --name \"" + Dialog + "\"") == ""; i++) Thread.Sleep(100);
-        Thread.Sleep(1000);
-        Xdotool("type " + chosen);
-        Xdotool("key Return");
-        Assert.Equal(chosen, (await run).Trim());
-
-        // nessuno risponde: null dopo il tempo, e la finestra dell'aiutante è chiusa
-        Assert.Null(InteractiveUser.Run("--come-utente file", 3000));
-        Thread.Sleep(500);
-        Assert.Equal("", Xdotool("search --name \"" + Dialog + "\""));
+        var psi = new ProcessStartInfo(typeof(Program).Assembly.Location, "--come-utente file") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process p = Process.Start(psi))
+        {
+            for (int i = 0; i < 300 && Xdotool("search --name \"" + Dialog + "\"") == ""; i++) Thread.Sleep(100);
+            Thread.Sleep(1000);
+            Xdotool("type " + chosen);
+            Xdotool("key Return");
+            if (!p.WaitForExit(60000)) p.Kill();
+            Assert.Equal(chosen, p.StandardOutput.ReadToEnd().Trim());
+        }
         File.Delete(chosen);
     }
 

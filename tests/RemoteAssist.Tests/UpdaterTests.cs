@@ -82,6 +82,16 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void WindowsExeAloneLoadsWebView2AndReplacesAStaleLoaderInTheDataFolder()
+    {
+        // l'exe per Windows che .ci/run costruisce in src/bin/Windows, solo nella sua cartella
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "src", "bin", "Windows", "RemoteAssist.exe"), App, true);
+        File.WriteAllText(Data("WebView2Loader.dll"), "vecchio");
+        Run("1.4.12", "--una-volta", "update.log", "avvio di WebView2 non riuscito: EntryPointNotFoundException: LoadLibrary");
+        Assert.Equal("MZ", File.ReadAllText(Data("WebView2Loader.dll")).Substring(0, 2));
+    }
+
+    [Fact]
     public void RollBackAndCleanLeftoversWorkBesideTheExe()
     {
         // il programma in uso è un piccolo RemoteAssist.exe che chiama il metodo vero di Updater
