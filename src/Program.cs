@@ -186,13 +186,14 @@ internal static class Program
         using (Stream res = typeof(Program).Assembly.GetManifestResourceStream(name))
         {
             if (res == null) return;
-            var loader = new MemoryStream();
-            res.CopyTo(loader);
+            var copy = new MemoryStream();
+            res.CopyTo(copy);
+            byte[] loader = copy.ToArray();
             string path = Path.Combine(DataDir, "WebView2Loader.dll");
             try
             {
-                if (!File.Exists(path) || !File.ReadAllBytes(path).SequenceEqual(loader.ToArray()))
-                    File.WriteAllBytes(path, loader.ToArray());
+                if (!File.Exists(path) || !File.ReadAllBytes(path).SequenceEqual(loader))
+                    File.WriteAllBytes(path, loader);
             }
             catch { } // in uso da un'altra copia avviata
         }
