@@ -39,10 +39,10 @@ internal static class Firma
                 {
                     cbStruct = Marshal.SizeOf(typeof(WINTRUST_DATA)),
                     dwUIChoice = 2,                    // WTD_UI_NONE
-                    fdwRevocationChecks = 0x00000000,  // WTD_REVOKE_NONE
+                    fdwRevocationChecks = 0x00000001,  // WTD_REVOKE_WHOLECHAIN
                     dwUnionChoice = 1,                 // WTD_CHOICE_FILE
                     pFile = pInfo,
-                    dwProvFlags = 0x00000010,          // WTD_REVOCATION_CHECK_NONE
+                    dwProvFlags = 0x00000080,          // WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT
                 };
                 var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // generic WinTrust
                 int r = WinVerifyTrust(IntPtr.Zero, ref action, ref data);

@@ -99,13 +99,14 @@ internal static class Installer
             catch { return null; }
         }
     }
-    // installata una versione più recente di questa
+    // installata una versione più recente di questa (se la risorsa ha quattro parti, la quarta che
+    // manca a Version conterebbe meno di .0)
     public static bool InstalledIsNewer
     {
         get
         {
             Version v = InstalledVersion;
-            return v != null && v > new Version(Version);
+            return v != null && v > new Version(Version + ".0");
         }
     }
 

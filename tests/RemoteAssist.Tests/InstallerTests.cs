@@ -25,6 +25,8 @@ public class InstallerTests : IDisposable
     {
         PutInstalled(null);
         Assert.False(Installer.InstalledIsNewer);
+        PutInstalled("1.4.12.0"); // la stessa versione, con quattro parti
+        Assert.False(Installer.InstalledIsNewer);
         PutInstalled("1.5.0.0");
         Assert.True(Installer.InstalledIsNewer);
         DateTime before = File.GetLastWriteTimeUtc(Installer.InstalledExe);
