@@ -25,7 +25,7 @@ internal class Identity
     /// of 32, byte % 32 picks each character equally often. OrgCodeRe uses the same set.
     /// </summary>
     private const string Alphabet = "abcdefghijkmnpqrstuvwxyz23456789";
-    private static readonly string File_ = Path.Combine(Program.DataDir, "identity.dat");
+    private static readonly string IdentityFile = Path.Combine(Program.DataDir, "identity.dat");
     private static readonly string OrgCodeFile = Path.Combine(Program.MachineDataDir, "org-code.txt");
     // il codice azienda è nel NOME dell'installer
     private static readonly Regex OrgCodeRe = new Regex(@"^RemoteAssist_([a-km-np-z2-9]{16})\b", RegexOptions.IgnoreCase);
@@ -179,7 +179,7 @@ internal class Identity
     }
     static Identity Load()
     {
-        return LoadFrom(File_, Scope);
+        return LoadFrom(IdentityFile, Scope);
     }
 
     /// <summary>
@@ -210,7 +210,7 @@ internal class Identity
         {
             { "Id", Id }, { "Key", Key }, { "Password", Password }, { "Name", Name }, { "Server", Server }
         });
-        WriteProtected(File_, ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, Scope));
+        WriteProtected(IdentityFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, Scope));
     }
 
     // come SYSTEM il file viene ricreato in CreateNew con ACL ristrette
