@@ -68,14 +68,14 @@ class MainForm : Form
             updater = new Updater(this, url, delegate { return banner != null; }, RelaunchInto, Program.UpdateCheckSeconds);
         if (deviceMode && (Installer.RunningInstalled || Program.AllowUpdate) && Program.Updated)
         {
-            Updater.Log("avviata la versione 1.4.12");
+            Updater.Log("avviata la versione " + Program.Version);
             Timer clean = new Timer { Interval = 60000 };
             clean.Tick += delegate { clean.Stop(); clean.Dispose(); Updater.CleanLeftovers(); };
             clean.Start();
         }
         if (masterMode && Program.Updated)
         {
-            Updater.MasterLog("avviata la versione 1.4.12");
+            Updater.MasterLog("avviata la versione " + Program.Version);
             Timer mclean = new Timer { Interval = 60000 };
             mclean.Tick += delegate { mclean.Stop(); mclean.Dispose(); Updater.CleanMasterLeftovers(); };
             mclean.Start();
@@ -143,7 +143,7 @@ class MainForm : Form
                 if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled
                     && System.Uri.TryCreate(core.Source, UriKind.Absolute, out u)
                     && u.Host == new Uri("https://support-relay.example").Host
-                    && url == "https://support-panel.example")
+                    && url == Program.DefaultUrl)
                     core.Navigate(url + page);
             };
         core.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e)
@@ -663,7 +663,7 @@ class MainForm : Form
         if (!Uri.TryCreate(uri, UriKind.Absolute, out u)) return false;
         if (u.Scheme == origin.Scheme && u.Host == origin.Host && u.Port == origin.Port) return true;
         // Col pannello predefinito vale anche il suo indirizzo diretto su Cloudflare.
-        return url == "https://support-panel.example" && u.Scheme == "https" && u.IsDefaultPort
+        return url == Program.DefaultUrl && u.Scheme == "https" && u.IsDefaultPort
             && u.Host == new Uri("https://support-relay.example").Host;
     }
 
