@@ -58,7 +58,7 @@ class FileTransfer {
      vuoti, "." e ".." si saltano, quindi niente può uscire dalla cartella in cui cade. */
   static string SafeRelDir(string rel) {
     if (string.IsNullOrEmpty(rel)) return "";
-    string[] parts = (rel ?? "").Replace('\\', '/').Split('/');
+    string[] parts = rel.Replace('\\', '/').Split('/');
     var safe = new List<string>();
     for (int n = 0; n < parts.Length - 1; n++) {  // l'ultimo è il nome del file
       string p = parts[n].Trim();
@@ -113,7 +113,7 @@ class FileTransfer {
     ui.BeginInvoke(new Action(() => {
       for (int tries = 0; tries < 5; tries++) {
         try { Clipboard.SetFileDropList(sc); break; }
-        catch (System.Runtime.InteropServices.ExternalException) { Thread.Sleep(50); }
+        catch (ExternalException) { Thread.Sleep(50); }
       }
     }));
   }
@@ -263,8 +263,7 @@ class FileTransfer {
   }
 
   void StartSend(string path) {
-    var one = new List<string>(); one.Add(path);
-    SendFiles(one);
+    SendFiles(new List<string> { path });
   }
 
   public void SendFiles(List<string> paths) {

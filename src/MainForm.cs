@@ -141,7 +141,7 @@ class MainForm : Form
                 // Una pagina del cruscotto che non si carica torna alla pagina di partenza, ma soltanto
                 // col pannello predefinito e sul suo indirizzo diretto su Cloudflare.
                 if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled
-                    && System.Uri.TryCreate(core.Source, UriKind.Absolute, out u)
+                    && Uri.TryCreate(core.Source, UriKind.Absolute, out u)
                     && u.Host == new Uri("https://support-relay.example").Host
                     && url == Program.DefaultUrl)
                     core.Navigate(url + page);
@@ -332,7 +332,7 @@ class MainForm : Form
         if (!deviceMode || string.IsNullOrEmpty(text)) return;
         if (Visible && WindowState != FormWindowState.Minimized && Form.ActiveForm == this) return;
         if (chatPopup == null || chatPopup.IsDisposed)
-            chatPopup = new ChatPopup(new Action(OpenChat));
+            chatPopup = new ChatPopup(OpenChat);
         chatPopup.Add(text);
     }
 
@@ -480,7 +480,7 @@ class MainForm : Form
             try
             {
                 using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                    System.IO.Path.Combine(Environment.SystemDirectory, "shutdown.exe"),
+                    Path.Combine(Environment.SystemDirectory, "shutdown.exe"),
                     "/r /t 10 /d p:0:0 /c \"Riavvio richiesto dal tecnico (RemoteAssist)\"")
                     { CreateNoWindow = true, UseShellExecute = false }))
                 {
@@ -558,7 +558,7 @@ class MainForm : Form
                             foreach (System.Net.IPAddress tgt in targets)
                                 foreach (int port in new[] { 9, 7 })
                                     try { udp.Send(pkt, pkt.Length, new System.Net.IPEndPoint(tgt, port)); } catch { }
-                        System.Threading.Thread.Sleep(300);
+                        Thread.Sleep(300);
                     }
                 }
                 if (Program.ViaService) ServiceLog.Write("Wake-On-LAN mandato per " + packets.Count + " scheda/e di un PC vicino");
@@ -590,7 +590,7 @@ class MainForm : Form
         if (ev.TryGetValue("bcast", out o) && o is System.Collections.IEnumerable && !(o is string))
             foreach (object io in (System.Collections.IEnumerable)o)
             {
-                if (System.Net.IPAddress.TryParse(((io ?? "")).ToString(), out tip)
+                if (System.Net.IPAddress.TryParse((io ?? "").ToString(), out tip)
                     && tip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
                     && !targets.Contains(tip)) targets.Add(tip);
                 if (targets.Count >= 9) break;
@@ -674,8 +674,7 @@ class MainForm : Form
         if (u.Scheme != "https" && u.Scheme != "http") return;
         if (Program.RunningAsSystem) // da SYSTEM il browser va aperto nella sessione dell'utente
         {
-            string sysArg = "--come-utente url \"" + u.AbsoluteUri + "\"";
-            ThreadPool.QueueUserWorkItem(delegate { InteractiveUser.Run(sysArg, 10000); });
+            ThreadPool.QueueUserWorkItem(delegate { InteractiveUser.Run("--come-utente url \"" + u.AbsoluteUri + "\"", 10000); });
             return;
         }
         try { System.Diagnostics.Process.Start(u.AbsoluteUri); } catch { }

@@ -70,12 +70,10 @@ class Updater {
   /// <summary>Scarica la versione pubblicata se è più nuova di quella in uso e non è stata
   /// scartata; la restituisce solo se impronta e firma tornano.</summary>
   string Download() {
-    long ticks = DateTime.UtcNow.Ticks;
     string meta;
     using (var wc = new WebClient()) {
       wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
-      string url = server + "/agent-version.json?t=" + ticks;
-      meta = wc.DownloadString(url);
+      meta = wc.DownloadString(server + "/agent-version.json?t=" + DateTime.UtcNow.Ticks);
     }
     var js = new JavaScriptSerializer();
     var info = js.Deserialize<System.Collections.Generic.Dictionary<string, object>>(meta);
@@ -86,8 +84,7 @@ class Updater {
     // L'ha già scartata una copia passata: non la rimette
     try { if (File.ReadAllText(SkipPath).Trim() == ver) return null; } catch {}
     Log("nuova versione " + ver + " (installata " + Program.Version + "), scarico");
-    string url2 = server + "/RemoteAssist.exe?v=" + ver;
-    using (var wc = new WebClient()) wc.DownloadFile(url2, NewPath);
+    using (var wc = new WebClient()) wc.DownloadFile(server + "/RemoteAssist.exe?v=" + ver, NewPath);
     string got;
     using (var fs = File.OpenRead(NewPath)) using (var sha2 = SHA256.Create())
       got = BitConverter.ToString(sha2.ComputeHash(fs)).Replace("-", "");
@@ -160,8 +157,7 @@ class Updater {
       string meta;
       using (var wc = new QuickClient(5000)) {
         wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
-        string url = server + "/agent-version.json?t=" + DateTime.UtcNow.Ticks;
-        meta = wc.DownloadString(url);
+        meta = wc.DownloadString(server + "/agent-version.json?t=" + DateTime.UtcNow.Ticks);
       }
       var js = new JavaScriptSerializer();
       var info = js.Deserialize<System.Collections.Generic.Dictionary<string, object>>(meta);
@@ -173,8 +169,7 @@ class Updater {
       MasterLog("nuova versione " + ver + " (in uso " + Program.Version + "), scarico");
       using (var wc = new QuickClient(30000)) {
         wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
-        string url = server + "/RemoteAssist-Master.exe?v=" + ver;
-        wc.DownloadFile(url, NewPath);
+        wc.DownloadFile(server + "/RemoteAssist-Master.exe?v=" + ver, NewPath);
       }
       string got;
       using (var fs = File.OpenRead(NewPath)) using (var sha2 = SHA256.Create())
