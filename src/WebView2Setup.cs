@@ -1,19 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.IO;
-using System.Reflection;
 using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
-using System.Runtime.InteropServices;
-using System.ServiceProcess;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 internal static class WebView2Setup
 {
