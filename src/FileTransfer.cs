@@ -150,18 +150,18 @@ class FileTransfer {
       if (clip != null) { clip = SafeName(clip); dir = Path.Combine(ClipRoot, clip); }
       else dir = ReceiveDir;
       sub = SafeRelDir(rel); // la sottocartella dell'elemento, se veniva da una cartella trascinata
-      string dataDir = dir;
+      string baseDir = dir;
       if (sub.Length > 0) dir = Path.Combine(dir, sub);
       Directory.CreateDirectory(dir);
       string path = UniquePath(dir, name);
-      string pickDir;
-      if (sub.Length > 0) pickDir = Path.Combine(dataDir, sub.Split(Path.DirectorySeparatorChar)[0]);
-      else pickDir = path;
+      string item;
+      if (sub.Length > 0) item = Path.Combine(baseDir, sub.Split(Path.DirectorySeparatorChar)[0]);
+      else item = path;
       lock (open) {
         if (open.ContainsKey(id)) { try { open[id].Dispose(); } catch {} open.Remove(id); }
         open[id] = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         if (clip != null) clipOf[id] = clip;
-        clipItem[id] = pickDir;
+        clipItem[id] = item;
       }
       Send("{\"t\":\"fw-ok\",\"id\":" + J(id) + ",\"path\":" + J(path) + "}");
     } catch (Exception e) {
@@ -189,14 +189,14 @@ class FileTransfer {
         path = fs.Name;
         try { fs.Dispose(); } catch {}
         open.Remove(id);
-        string pick; if (!clipItem.TryGetValue(id, out pick)) pick = path;
+        string item; if (!clipItem.TryGetValue(id, out item)) item = path;
         clipItem.Remove(id);
         string batch;
         if (clipOf.TryGetValue(id, out batch)) {
           clipOf.Remove(id);
           List<string> list;
           if (!clipBatches.TryGetValue(batch, out list)) clipBatches[batch] = list = new List<string>();
-          if (!list.Contains(pick)) list.Add(pick);
+          if (!list.Contains(item)) list.Add(item);
         }
       }
     }
