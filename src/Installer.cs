@@ -175,8 +175,8 @@ internal static class Installer
     private static string[] ShortcutPaths()
     {
         return new[] {
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "RemoteAssist.lnk"),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "RemoteAssist.lnk"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), AppName + ".lnk"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), AppName + ".lnk"),
         };
     }
 

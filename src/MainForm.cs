@@ -302,7 +302,7 @@ class MainForm : Form
         {
             Updater.Log("aggiornata: riavvio del servizio");
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe",
-                "/c timeout /t 2 /nobreak >nul & sc stop RemoteAssist & sc start RemoteAssist")
+                "/c timeout /t 2 /nobreak >nul & sc stop " + ServiceRunner.Name + " & sc start " + ServiceRunner.Name)
                 { CreateNoWindow = true, UseShellExecute = false }); }
             catch (Exception e) { Updater.Log("riavvio del servizio fallito: " + e.Message); }
             Close(); return;
