@@ -57,7 +57,7 @@ internal static class InteractiveUser
                 Task<string> text = output.ReadToEndAsync();
                 bool done = WaitForSingleObject(process, (uint)timeoutMs) == 0;
                 if (!done) TerminateProcess(process, 1);
-                return Printed(text, done);
+                return done && text.Wait(2000) ? text.Result : null; // quello che ha scritto, se ha finito in tempo
             }
         }
         catch (Win32Exception) { return null; }
@@ -67,12 +67,6 @@ internal static class InteractiveUser
                 if (h != IntPtr.Zero) CloseHandle(h);
             if (env != IntPtr.Zero) DestroyEnvironmentBlock(env);
         }
-    }
-
-    // quello che ha scritto l'aiutante, se ha finito in tempo
-    private static string Printed(Task<string> text, bool done)
-    {
-        return done && text.Wait(2000) ? text.Result : null;
     }
 
     /// <summary>Da SYSTEM fa le veci dell'utente della console finché non lo si chiude; altrimenti null.</summary>
